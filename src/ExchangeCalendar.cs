@@ -23,9 +23,10 @@ namespace PelmeTor
             Logger.Log(PBLogLevel.LOG_DEBUG, "Retrieving calendar items within dtStartTime: " + dtStartTime + ", to dtEndTIme:" + dtEndTIme);
 
             CalendarView cView = new CalendarView(dtStartTime, dtEndTIme);
-            bool bRet =  EnumerateFolderItems(WellKnownFolderName.Calendar, BridgitProperties.GetBridgitExtendedPropertySet(), cView, new FolderEnumerator.GetMeetingFromFolderItem(ProcessCalendarItem), out conferences);
+            cView.PropertySet = BridgitProperties.GetBridgitExtendedPropertySet();
+            m_folderEnumerator.EnumerateCalendarItems(cView, new FolderEnumerator.GetMeetingFromFolderItem(ProcessCalendarItem), out conferences);
 
-            return bRet;
+            return true;
         }
 
         

@@ -37,22 +37,24 @@ namespace PelmeTor
                 if (propSet != null)
                     view.PropertySet = propSet;
                 FindItemsResults<Item> findResults;
+                List<Item> folderItems = new List<Item>();
                 do
                 {
                     findResults = m_ExchangeWebService.GetExchangeWebServices().FindItems(folderName, searchFilter, view);
                     // FindItems returns only the first-class properties, so the requested set is
                     // loaded in one batch call before the callbacks read them.
                     LoadExchangePropertiesForItems(findResults, view.PropertySet);
-                    foreach (Item folderItem in findResults.Items)
-                    {
-                        ProcessItem(folderItem, folderName, callbackMethod);
-                    }
+                    folderItems.AddRange(findResults.Items);
                     // Advances the offset by one page size, e.g. with a page size of 100 the
-                    // second request starts at item 100. This assumes the folder does not shrink
-                    // while paging, because deleting items during the walk shifts the later ones
+                    // second request starts at item 100. The callbacks run only after the last
+                    // page, because deleting items during the walk would shift the later ones
                     // toward lower offsets.
                     view.Offset += m_ExchangeWebService.GetEWSPageSize();
                 } while (findResults.MoreAvailable);
+                foreach (Item folderItem in folderItems)
+                {
+                    ProcessItem(folderItem, folderName, callbackMethod);
+                }
                 return true;
             }
             catch (Exception e)

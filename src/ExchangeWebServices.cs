@@ -358,8 +358,8 @@ namespace PelmeTor
                 return true;
             }
 
-            // If there are errors in the certificate chain, look at each error to determine the cause.
-            if ((sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+            // If the only errors are in the certificate chain, look at each error to determine the cause.
+            if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors)
             {
                 if (chain != null && chain.ChainStatus != null)
                 {
@@ -368,8 +368,9 @@ namespace PelmeTor
                         if ((certificate.Subject == certificate.Issuer) &&
                            (status.Status == X509ChainStatusFlags.UntrustedRoot))
                         {
-                            // Self-signed certificates with an untrusted root are valid. 
-                            continue;
+                            // A self-signed certificate with an untrusted root could come from anyone, so it is
+                            // invalid; such a server's certificate must be installed as a trusted root.
+                            return false;
                         }
                         else
                         {
@@ -382,9 +383,7 @@ namespace PelmeTor
                     }
                 }
 
-                // When processing reaches this line, the only errors in the 
-                // certificate chain are untrusted root errors for self-signed certificates. 
-                // These certificates are valid.
+                // When processing reaches this line, the certificate chain reports no error.
                 return true;
             }
             else

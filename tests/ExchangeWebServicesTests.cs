@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 using PelmeTor;
 using Xunit;
@@ -68,6 +72,19 @@ namespace PelmeTor.Tests
             var exchangeWebServices = new ExchangeWebServices();
             Assert.Equal(bExpected, exchangeWebServices.ConnectToExchangeSrv(m_strEmail, strPwd, m_strEmail, "", "mail.test"));
             Assert.Equal(bExpected, exchangeWebServices.DeleteAppointment("a1"));   // false: no service is left
+
+            // The certificate check that the connect installs refuses a self-signed certificate, also one for another host.
+            using var rsa = RSA.Create(2048);
+            using var certificate = new CertificateRequest("CN=mail.test", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            using var chain = new X509Chain();
+            chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            Assert.False(chain.Build(certificate));
+#pragma warning disable SYSLIB0014
+            RemoteCertificateValidationCallback callback = ServicePointManager.ServerCertificateValidationCallback;
+#pragma warning restore SYSLIB0014
+            Assert.False(callback(this, certificate, chain, SslPolicyErrors.RemoteCertificateChainErrors));
+            Assert.False(callback(this, certificate, chain, SslPolicyErrors.RemoteCertificateChainErrors | SslPolicyErrors.RemoteCertificateNameMismatch));
         }
 
         [Fact]

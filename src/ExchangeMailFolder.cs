@@ -73,7 +73,7 @@ namespace PelmeTor
                 case AppointmentType.Exception:
                     return 4;
                 default:
-                    Logger.Log(PBLogLevel.Error, "Unknown appointment type " + appointmentType);
+                    Logger.Log(PBLogLevel.LOG_ERROR, "Unknown appointment type " + appointmentType);
                     return 0;
             }
         }

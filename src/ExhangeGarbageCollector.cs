@@ -42,7 +42,7 @@ namespace PelmeTor
             }
             catch (Exception e)
             {
-                Logger.Log(PBLogLevel.Error, "Unable to empty the folder " + folderName + " ." + e.Message);
+                Logger.Log(PBLogLevel.LOG_ERROR, "Unable to empty the folder " + folderName + " ." + e.Message);
                 
             }
         }

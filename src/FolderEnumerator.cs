@@ -59,7 +59,7 @@ namespace PelmeTor
             }
             catch (Exception e)
             {
-                Logger.Log(PBLogLevel.Error,
+                Logger.Log(PBLogLevel.LOG_ERROR,
                            "Unable enumerate all items in the folder " + folderName + " " + e.Message);
             }
             return false;
@@ -96,7 +96,7 @@ namespace PelmeTor
                     }
                     catch (Exception e)
                     {
-                        Logger.Log(PBLogLevel.Error, "Failed to process appointment item. " + e.Message);
+                        Logger.Log(PBLogLevel.LOG_ERROR, "Failed to process appointment item. " + e.Message);
                     }
                     finally
                     {
@@ -109,7 +109,7 @@ namespace PelmeTor
             }
             catch (Exception e)
             {
-                Logger.Log(PBLogLevel.Error, "Unable Enumerate folder " + folderName + " " + e.Message);
+                Logger.Log(PBLogLevel.LOG_ERROR, "Unable Enumerate folder " + folderName + " " + e.Message);
             }
             finally
             {
@@ -146,7 +146,7 @@ namespace PelmeTor
                     }
                     catch (Exception e)
                     {
-                        Logger.Log(PBLogLevel.Error, "Failed to process appointment item. " + e.Message);
+                        Logger.Log(PBLogLevel.LOG_ERROR, "Failed to process appointment item. " + e.Message);
                     }
                     finally
                     {
@@ -156,7 +156,7 @@ namespace PelmeTor
             }
             catch (Exception e)
             {
-                Logger.Log(PBLogLevel.Error, "Unable Enumerate calendar folder " + e.Message);
+                Logger.Log(PBLogLevel.LOG_ERROR, "Unable Enumerate calendar folder " + e.Message);
             }
             finally
             {
@@ -175,7 +175,7 @@ namespace PelmeTor
             }
             catch (Exception e)
             {
-                Logger.Log(PBLogLevel.Error, "Unable process the folder (" + folderName + " )." + e.Message);
+                Logger.Log(PBLogLevel.LOG_ERROR, "Unable process the folder (" + folderName + " )." + e.Message);
             }
         }
 

@@ -12,8 +12,7 @@ namespace libSMARTLogCLIWrapper
         LOG_INFO,
         LOG_NOTICE,
         LOG_WARNING,
-        LOG_ERROR,
-        Error = LOG_ERROR
+        LOG_ERROR
     }
 
     public static class Logger

@@ -12,7 +12,7 @@ namespace PelmeTor
     /// </summary>
     internal class FolderEnumerator
     {
-        public delegate void GetMeetingFromFolderItem(Item folderItem, ref sBRIDGIT_CONFERENCE conferences);
+        public delegate void GetMeetingFromFolderItem(Item folderItem, ref sBRIDGIT_CONFERENCE bridgitConference);
 
         public delegate void ProcessFolderItem(Item folderItem);
 
